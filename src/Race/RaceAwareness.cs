@@ -1,0 +1,42 @@
+/*
+ * Declares byte-sized enums for racing intent and corner phase, and the Alongside struct
+ * describing a rival running beside the car.
+ */
+using System;
+using FireCore;
+using FireMatCat;
+using FireMatCat.RoadTrafficSystem;
+using FireParticipation;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace BetterAI.Race;
+
+/// <summary>
+/// None is the zero value, so a default-initialized Intent means no intent.
+/// </summary>
+internal enum Intent : byte {
+    None,
+    Cover,
+    AttackInside,
+    AttackOutside,
+    Tow,
+    Pass,
+    BreakTow,
+    Opportunity,
+}
+
+internal enum CornerPhase : byte {
+    Straight,
+    Approach,
+    Entry,
+    Exit,
+}
+
+internal struct Alongside {
+    public CarState Other;
+    public int Side;
+    public float SideGap;
+    public float NoseAlong;
+    public bool Inside;
+}
