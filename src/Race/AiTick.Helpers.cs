@@ -74,7 +74,7 @@ partial class AiTick
         try
         {
             t.Scan = new SurfaceScan(t);
-            if (t.ZoneSummary.Length > 0) Plugin.Logger.LogInfo($"Penalty zones '{name}':{t.ZoneSummary}");
+            if (t.Scan.ZoneSummary.Length > 0) Plugin.Logger.LogInfo($"Penalty zones '{name}':{t.Scan.ZoneSummary}");
             Plugin.Logger.LogInfo($"Surface scan '{name}': {t.Scan.Rows} rows in {t.Scan.Millis} ms, {t.Scan.RowsWithoutRoad} rows without road at the line, " +
                                   $"{t.Scan.PenaltyZones} penalty zones, road L {Avg(t.Scan.RoadLeft):0.0} R {Avg(t.Scan.RoadRight):0.0} m, " +
                                   $"kerb L {Avg(t.Scan.KerbLeft):0.0} R {Avg(t.Scan.KerbRight):0.0} m (means); " +

@@ -80,7 +80,7 @@ static partial class AiTick
         float aim = car.Track.WrapS(car.S + Mathf.Max(car.SteerLead, 6f));
         // Offset 0 is chosen only while approaching a corner more than 2.5 s of travel away (at no
         // less than 5 m/s): at 20 m/s a corner 60 m ahead is beyond 50 m, so the aim goes to 0.
-        float lineD = car.Phase != CornerPhase.Approach || car.ToCorner < 2.5f * Mathf.Max(car.Speed, 5f) ? CoolDown.RelaxedD(car.Track, aim) : 0f;
+        float lineD = car.Phase != CornerPhase.Braking || car.ToCorner < 2.5f * Mathf.Max(car.Speed, 5f) ? CoolDown.RelaxedD(car.Track, aim) : 0f;
         // The aim eases toward the wanted line at a limited rate instead of snapping
         float dtt = Mathf.Clamp(Time.time - car.LastAimTime, 0f, 0.2f);
         car.LastAimTime = Time.time;

@@ -3,9 +3,7 @@
  * describing a rival running beside the car.
  */
 using System;
-using FireCore;
 using FireMatCat;
-using FireMatCat.RoadTrafficSystem;
 using FireParticipation;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -28,7 +26,7 @@ internal enum Intent : byte {
 
 internal enum CornerPhase : byte {
     Straight,
-    Approach,
+    Braking,
     Entry,
     Exit,
 }

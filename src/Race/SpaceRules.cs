@@ -102,9 +102,9 @@ internal static class SpaceRules {
     /// </summary>
     public const float InsideLineMinShare = 0.5f;
 
-    static bool InCorner(CornerPhase phase) => phase is CornerPhase.Entry or CornerPhase.Apex;
+    static bool InCorner(CornerPhase phase) => phase is CornerPhase.Entry or CornerPhase.Exit;
 
-    static bool IsOvertaking(Intent intent) => intent is Intent.Pass or Intent.Dive;
+    static bool IsOvertaking(Intent intent) => intent is Intent.Pass or Intent.AttackInside;
 
     /// <summary>The speed that keeps the car from running into the car ahead or a car beside it, or null.</summary>
     public static float? FollowCap(CarState car) {
@@ -126,7 +126,7 @@ internal static class SpaceRules {
     /// <summary>
     /// Null stands for no limit, so a value always wins over null.
     /// </summary>
-    static float? Min(float? a, float? b) {
+    internal static float? Min(float? a, float? b) {
         if (a.HasValue) return b.HasValue ? Mathf.Min(a.Value, b.Value) : a;
         return b;
     }
