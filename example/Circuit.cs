@@ -65,8 +65,10 @@ public sealed class Circuit
     /// <summary>The point at s metres along the centreline and d to its left.</summary>
     public Vector2 At(float s, float d)
     {
-        int i = ((int)MathF.Floor(s) % Line.Count + Line.Count) % Line.Count;
-        return Line[i] + Forward(i) * (s - MathF.Floor(s)) + Left(i) * d;
+        int i = ((int)MathF.Floor(s) % Line.Count + Line.Count) % Line.Count, j = (i + 1) % Line.Count;
+        float f = s - MathF.Floor(s);
+        // The normal turns with the line, so that offsets on the outside of a bend leave no gaps.
+        return Vector2.Lerp(Line[i], Line[j], f) + Vector2.Lerp(Left(i), Left(j), f).normalized * d;
     }
 
     /// <summary>Where a point lies: (s, d), searching near the hint first when it is not negative.</summary>

@@ -66,12 +66,43 @@ static class Harness
         return State(ai, i).Track.Project(ai.allDriveTargets[i].targetSteerPosition, ref hint).d;
     }
 
-    /// <summary>The plugin's model of a circuit, with its surface scan when asked.</summary>
+    /// <summary>The plugin's model of a circuit with an empty speed profile, and its surface scan when asked.</summary>
     public static TrackModel Model(Circuit circuit, bool scan = false)
     {
         var track = new TrackModel(circuit.Path.name, circuit.Path.Spline);
+        track.Profile = new SpeedProfile(track);
         if (scan) track.Scan = new SurfaceScan(track);
         return track;
+    }
+
+    /// <summary>
+    /// Teaches the profile a lap at 40 m/s that slows to minimum before each corner, in a braking zone
+    /// of the given length with the brake on or off, and holds the minimum through the corner.
+    /// </summary>
+    public static void Teach(TrackModel track, float minimum, float zone, bool brake)
+    {
+        const float Straight = 40f;
+        var car = Car(track, "teacher", 0f, 0f, 0f);
+        for (int pass = 0; pass < SpeedProfile.MinSamples; pass++)
+            for (float s = 0.5f; s < track.Length; s += 1f)
+            {
+                car.S = s;
+                car.Speed = Straight;
+                bool braking = false;
+                foreach (var c in track.Corners)
+                {
+                    float before = track.DeltaS(s, c.Start);
+                    if (track.DeltaS(c.Start, s) >= 0f && track.DeltaS(s, c.End) >= 0f) car.Speed = minimum;
+                    else if (before > 0f && before < zone)
+                    {
+                        car.Speed = Mathf.Sqrt(minimum * minimum + (Straight * Straight - minimum * minimum) * before / zone);
+                        braking = brake;
+                    }
+                }
+                track.Profile.Sample(car);
+                track.Profile.SampleBrake(car, braking ? 1f : 0f);
+            }
+        track.Profile.Derive();
     }
 
     /// <summary>A car of the plugin's own on a track, past the start's calm.</summary>
