@@ -59,7 +59,8 @@ public sealed class Circuit
         LayGround();
     }
 
-    public Vector2 Forward(int i) => (Line[(i + 1) % Line.Count] - Line[i]).normalized;
+    public Vector2 Forward(int i) =>
+        Closed || i < Line.Count - 1 ? (Line[(i + 1) % Line.Count] - Line[i]).normalized : (Line[i] - Line[i - 1]).normalized;
     public Vector2 Left(int i) => new Vector2(-Forward(i).y, Forward(i).x);
 
     /// <summary>The point at s metres along the centreline and d to its left.</summary>
