@@ -174,7 +174,8 @@ public class JobTests
         if (coolDown)
         {
             Assert.InRange(hardest, 0f, 3f);
-            Assert.True(last > CoolDown.EasyPace - 1f);
+            // Coasting down from about 25 m/s at a gentle rate, not braking to a stop.
+            Assert.InRange(last, 20f, 25f);
             Assert.True(ai.allControlValues[0].brake <= CoolDown.MaxBrake);
         }
         else
