@@ -80,7 +80,8 @@ public sealed class Circuit
         for (int k = hint < 0 ? 0 : hint - 30; k < (hint < 0 ? Line.Count : hint + 30); k++)
         {
             int i = (k % Line.Count + Line.Count) % Line.Count;
-            if ((Line[i] - pos).sqrMagnitude < bestSq) (bestSq, best) = ((Line[i] - pos).sqrMagnitude, i);
+            float sq = (Line[i] - pos).sqrMagnitude;
+            if (sq < bestSq) (bestSq, best) = (sq, i);
         }
         hint = best;
         Vector2 v = pos - Line[best];
