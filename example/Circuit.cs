@@ -111,8 +111,12 @@ public sealed class Circuit
         const float Step = Cell * 0.8f;
         for (int i = 0; i < (Closed ? Line.Count : Line.Count - 1); i++)
             for (float along = 0f; along < 1f; along += Step)
+            {
+                // The point on the line and the metre to its left, found once for the whole row.
+                Vector2 centre = At(i + along, 0f), leftward = At(i + along, 1f) - centre;
                 for (float d = right; d <= left; d += Step)
-                    map.Paint(At(i + along, d), material);
+                    map.Paint(centre + leftward * d, material);
+            }
     }
 
     static DrivingSurfaceMaterialDescriptor Material(string name, MaterialCategory category) => new() { name = name, materialCategory = category };
