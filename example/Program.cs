@@ -4,9 +4,8 @@
  * Load. As the game it lays out a circuit of about 1.2 km with a penalty zone inside one corner, puts
  * eight cars on the grid and runs a race of three laps and the cool-down lap after it at 60 frames a
  * second. Each race second it prints, for every car, its lap, speed (m/s), offset from the AI path
- * (m, + is left), throttle and brake; at the end the smallest side gap between cars side by side and the
- * hardest deceleration of a finished car after its finish. The stand-in game has no contact between
- * cars, so a car that runs into another drives through it.
+ * (m, + is left), throttle and brake; at the end the hardest deceleration of a finished car after its
+ * finish. The stand-in game has no contact between cars, so a car that runs into another drives through it.
  */
 using System;
 using System.Linq;
@@ -17,7 +16,6 @@ using UnityEngine;
 
 const int Laps = 3, Cars = 8;
 const float Dt = 1f / 60f, TimeLimit = 600f;
-const float CarLength = 4.5f, CarWidth = 1.9f;
 
 new Plugin().Load();
 
@@ -35,7 +33,7 @@ for (int k = 0; k < Cars; k++)
 
 var hints = Enumerable.Repeat(-1, Cars).ToArray();
 var last = new float[Cars];
-float smallestGap = float.PositiveInfinity, hardest = 0f;
+float hardest = 0f;
 for (int frame = 1; Time.time < TimeLimit; frame++)
 {
     ai.Update(Dt);
@@ -46,13 +44,6 @@ for (int frame = 1; Time.time < TimeLimit; frame++)
         float speed = ai.allVehicle2DVectors[i].velocity.magnitude;
         if (ParticipationManager.Instance.HasFinished(ai.allIds[i])) hardest = MathF.Max(hardest, (last[i] - speed) / Dt);
         last[i] = speed;
-        for (int j = i + 1; j < Cars; j++)
-        {
-            float ds = MathF.Abs(where[j].s - where[i].s);
-            // Side by side: overlapping by at least half their length.
-            if (MathF.Min(ds, circuit.Line.Count - ds) < CarLength / 2f)
-                smallestGap = MathF.Min(smallestGap, MathF.Abs(where[j].d - where[i].d) - CarWidth);
-        }
     }
     if (frame % 60 == 0)
         Console.WriteLine($"t={Time.time,4:0} s |" + string.Concat(Enumerable.Range(0, Cars).Select(i =>
@@ -62,5 +53,4 @@ for (int frame = 1; Time.time < TimeLimit; frame++)
             && (ai.LapsDone(i) > Laps || ai.allVehicle2DVectors[i].velocity.magnitude < 0.1f)))
         break;
 }
-Console.WriteLine($"Race over at {Time.time:0} s: smallest side gap between cars side by side {smallestGap:0.00} m, " +
-                  $"hardest deceleration of a finished car after its finish {hardest:0.0} m/s²");
+Console.WriteLine($"Race over at {Time.time:0} s: hardest deceleration of a finished car after its finish {hardest:0.0} m/s²");
