@@ -4,6 +4,7 @@
  */
 using System;
 using System.Linq;
+using System.Reflection;
 using BetterAI.Race;
 using BetterAI.Track;
 using CircuitSuperstars;
@@ -140,6 +141,27 @@ public class TacticsTests
         car.Ahead = null;
         car.Speed = 0.95f * track.Profile.SpeedAt(250f);
         Assert.False(Tactics.PassClear(car));
+    }
+
+    [Fact]
+    public void APassDeclinedBeforeAFlatCornerStaysDeclinedForTheStraight()
+    {
+        Harness.Load();
+        var track = Learned();
+        track.Profile.Corners[0].Flat = true;
+        var car = Harness.Car(track, "car", 10f, 0f, 35f);
+        car.Skill = 0.1f;
+        // The pass is rolled per car, tactical corner and lap: pick a car whose roll for it declines.
+        var roll = typeof(Tactics).GetMethod("Roll", BindingFlags.NonPublic | BindingFlags.Static);
+        car.Id = Enumerable.Range(10, 1000).Select(i => i.ToString())
+            .First(id => (float)roll.Invoke(null, new object[] { new CarState { Id = id, Track = track, Travelled = 1000f }, 1, 3 }) > Tactics.Opportunism(car.Skill));
+        (car.Ahead, car.GapAhead) = (Harness.Car(track, "slow", 25f, 0f, 20f), 10.5f);
+        int declined = Tactics.PassesDeclined;
+
+        Tactics.Update(car, 1f / 60f);
+        Tactics.Update(car, 1f / 60f);
+        Assert.Equal(declined + 1, Tactics.PassesDeclined);
+        Assert.Equal(2, car.MovesThisStraight);
     }
 
     [Fact]

@@ -808,9 +808,9 @@ namespace BetterAI.Race
             // and 30 m/s, 10 m/s under is enough.
             if (underPace < Mathf.Max(PassMinSpeed, PassDeficit * pace)) return false;
 
-            // Here the per-straight count is keyed to the current corner index, not the tactical
-            // one, and a change of it clears the intent.
-            int ci = car.Corner is { } corner ? track.Corners.IndexOf(corner) : -1;
+            // The per-straight count is keyed to the tactical corner index, as in Update, and a
+            // change of it clears the intent.
+            int ci = TacticalCorner(car);
             if (car.IntentCorner != ci)
             {
                 car.IntentCorner = ci;
