@@ -5,6 +5,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BetterAI;
@@ -103,6 +104,17 @@ static class Harness
                 track.Profile.SampleBrake(car, braking ? 1f : 0f);
             }
         track.Profile.Derive();
+    }
+
+    /// <summary>
+    /// The first id from 10 up whose tactical roll for the corner and decision salt, past the first
+    /// lap, meets the test; rolls hash the id differently in each process.
+    /// </summary>
+    public static string IdRolling(TrackModel track, int corner, int salt, Func<float, bool> test)
+    {
+        var roll = typeof(Tactics).GetMethod("Roll", BindingFlags.NonPublic | BindingFlags.Static);
+        return Enumerable.Range(10, 1000).Select(i => i.ToString()).First(id =>
+            test((float)roll.Invoke(null, new object[] { new CarState { Id = id, Track = track, Travelled = 1000f }, corner, salt })));
     }
 
     /// <summary>A car of the plugin's own on a track, past the start's calm.</summary>

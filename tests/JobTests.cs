@@ -6,7 +6,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using BetterAI.Race;
 using CircuitSuperstars;
@@ -120,10 +119,8 @@ public class JobTests
         var circuit = Harness.Stadium();
         var track = Harness.Model(circuit);
         // The cover is rolled per car, corner and lap: pick a defender whose roll for it is low.
-        var roll = typeof(Tactics).GetMethod("Roll", BindingFlags.NonPublic | BindingFlags.Static);
         int corner = track.Corners.FindIndex(c => c.Start > 300f);
-        int id = Enumerable.Range(10, 1000).First(i =>
-            (float)roll.Invoke(null, new object[] { new CarState { Id = i.ToString(), Track = track, Travelled = 1000f }, corner, 1 }) < 0.1f);
+        int id = int.Parse(Harness.IdRolling(track, corner, 1, roll => roll < 0.1f));
         var ai = new RacerAiManager(2, 3);
         Harness.Car(ai, circuit, id, 240f, 0f, 30f);
         Harness.Car(ai, circuit, 1, 225f, -1.5f, 31f);

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Linq;
-using System.Reflection;
 using BetterAI.Race;
 using BetterAI.Track;
 using CircuitSuperstars;
@@ -152,9 +151,7 @@ public class TacticsTests
         var car = Harness.Car(track, "car", 10f, 0f, 35f);
         car.Skill = 0.1f;
         // The pass is rolled per car, tactical corner and lap: pick a car whose roll for it declines.
-        var roll = typeof(Tactics).GetMethod("Roll", BindingFlags.NonPublic | BindingFlags.Static);
-        car.Id = Enumerable.Range(10, 1000).Select(i => i.ToString())
-            .First(id => (float)roll.Invoke(null, new object[] { new CarState { Id = id, Track = track, Travelled = 1000f }, 1, 3 }) > Tactics.Opportunism(car.Skill));
+        car.Id = Harness.IdRolling(track, 1, 3, roll => roll > Tactics.Opportunism(car.Skill));
         (car.Ahead, car.GapAhead) = (Harness.Car(track, "slow", 25f, 0f, 20f), 10.5f);
         int declined = Tactics.PassesDeclined;
 
