@@ -57,9 +57,8 @@ public class Plugin : BasePlugin
             true,
             "AI cars leave a car width to any car alongside them instead of turning in on it.").Value;
 
-        string override_ = System.Environment.GetEnvironmentVariable("BETTERAI_SPACE_RULES");
         // Only "0" changes anything, so the variable can turn an option off but never on.
-        if (override_ == "0") SpaceRules.Enabled = false;
+        if (System.Environment.GetEnvironmentVariable("BETTERAI_SPACE_RULES") == "0") SpaceRules.Enabled = false;
 
         // This short-circuits: with space rules off, the Tactics entry is never bound and tactics
         // stay off, whatever the config file says.
@@ -69,8 +68,7 @@ public class Plugin : BasePlugin
             true,
             "On straights AI cars cover the inside, attack on the side with room and sit in the tow (needs SpaceRules).").Value;
 
-        string tactics = System.Environment.GetEnvironmentVariable("BETTERAI_TACTICS");
-        if (tactics == "0") Tactics.Enabled = false;
+        if (System.Environment.GetEnvironmentVariable("BETTERAI_TACTICS") == "0") Tactics.Enabled = false;
 
         CoolDown.Enabled = Config.Bind(
             "Racing",
@@ -78,8 +76,7 @@ public class Plugin : BasePlugin
             true,
             "After the finish, cars coast down and drive a relaxed, spaced-out lap instead of braking hard.").Value;
 
-        string cool = System.Environment.GetEnvironmentVariable("BETTERAI_COOLDOWN");
-        if (cool == "0") CoolDown.Enabled = false;
+        if (System.Environment.GetEnvironmentVariable("BETTERAI_COOLDOWN") == "0") CoolDown.Enabled = false;
 
 
         Logger.LogInfo($"Space rules {(SpaceRules.Enabled ? "on" : "off")}, tactics {(Tactics.Enabled ? "on" : "off")}, " +
