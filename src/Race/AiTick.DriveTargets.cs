@@ -41,11 +41,11 @@ partial class AiTick
         if (car.AimD != null)
         {
             // An aim of our own is kept within the usable edges of the road.
-            SpaceRules.UsableEdges(car, aim, 3.0f, out var loO, out var hiO);
+            SpaceRules.UsableEdges(car, aim, 3.0f, out var minD, out var maxD);
             // Both the wanted offset and the stored aim are clamped, so a held aim cannot drift
             // off the road over later ticks.
-            wantD = Mathf.Clamp(wantD, loO, hiO);
-            car.AimD = Mathf.Clamp(car.AimD.Value, loO, hiO);
+            wantD = Mathf.Clamp(wantD, minD, maxD);
+            car.AimD = Mathf.Clamp(car.AimD.Value, minD, maxD);
         }
         else if (curD >= lo && curD <= hi)
         {

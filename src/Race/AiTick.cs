@@ -82,9 +82,9 @@ static partial class AiTick
         // less than 5 m/s): at 20 m/s a corner 60 m ahead is beyond 50 m, so the aim goes to 0.
         float lineD = car.Phase != CornerPhase.Braking || car.ToCorner < 2.5f * Mathf.Max(car.Speed, 5f) ? CoolDown.RelaxedD(car.Track, aim) : 0f;
         // The aim eases toward the wanted line at a limited rate instead of snapping
-        float dtt = Mathf.Clamp(Time.time - car.LastAimTime, 0f, 0.2f);
+        float elapsed = Mathf.Clamp(Time.time - car.LastAimTime, 0f, 0.2f);
         car.LastAimTime = Time.time;
-        car.AimD = Mathf.MoveTowards(car.AimD ?? car.D, lineD, 1.2f * dtt);
+        car.AimD = Mathf.MoveTowards(car.AimD ?? car.D, lineD, 1.2f * elapsed);
         float aimD = car.AimD.Value;
         // with cars alongside, the aim stays inside the free corridor
         if (car.AlongsideCars.Count > 0 && SpaceRules.Corridor(car, aim, out var cmin, out var cmax, out _))

@@ -215,12 +215,11 @@ namespace BetterAI.Race
             if (!OutOfLane(car, target)) return null;
             int dir = ci.Direction;
             float at = corner.MinAt;
-            // The names stand as written, but the values follow the corner direction: leftKerb is
-            // the usable inside edge and rightKerb the usable outside edge, each 1.5 m in from its
-            // kerb, so width is the usable track width at the apex.
-            float leftKerb = dir > 0 ? track.LeftKerbAt(at) - 1.5f : -track.RightKerbAt(at) + 1.5f,
-                rightKerb = dir > 0 ? -track.RightKerbAt(at) + 1.5f : track.LeftKerbAt(at) - 1.5f,
-                width = Mathf.Abs(leftKerb - rightKerb);
+            // The usable inside and outside edges, each 1.5 m in from its kerb, so width is
+            // the usable track width at the apex.
+            float insideEdge = dir > 0 ? track.LeftKerbAt(at) - 1.5f : -track.RightKerbAt(at) + 1.5f,
+                outsideEdge = dir > 0 ? -track.RightKerbAt(at) + 1.5f : track.LeftKerbAt(at) - 1.5f,
+                width = Mathf.Abs(insideEdge - outsideEdge);
             // Under 2 m of usable width there is no room to dive.
             if (width < 2) return null;
             // The offset where the attacker would sit beside the target on the inside, with 0.7 m
@@ -228,7 +227,7 @@ namespace BetterAI.Race
             float inside = target.D + dir * ((car.Width + target.Width) * 0.5f + 0.7f);
             // f is how far that spot lies from the inside edge as a share of the width, kept
             // within 0.5..1; with a 10 m width and the spot 2 m in, 0.2 becomes 0.5.
-            float f = Mathf.Clamp(Mathf.Abs(leftKerb - inside) / width, 0.5f, 1f);
+            float f = Mathf.Clamp(Mathf.Abs(insideEdge - inside) / width, 0.5f, 1f);
             // The apex speed is the profile's minimum speed times the square root of f; f = 0.5
             // gives about 0.71 of the minimum speed and f = 1 gives all of it.
             float apex = corner.MinSpeed * Mathf.Lerp(1, Mathf.Sqrt(f), 1);
@@ -941,11 +940,11 @@ namespace BetterAI.Race
                 why = $"a {separation:0} m straight follows";
                 return true;
             }
-            float inline = PassValue(track, current), prepared = PassValue(track, next);
+            float currentValue = PassValue(track, current), nextValue = PassValue(track, next);
             // The next braking corner must have a pass value at least BetterSpotMargin higher.
-            if (prepared >= inline + BetterSpotMargin)
+            if (nextValue >= currentValue + BetterSpotMargin)
             {
-                why = $"{next} is the better spot (pass value {prepared:0.00} against {inline:0.00})";
+                why = $"{next} is the better spot (pass value {nextValue:0.00} against {currentValue:0.00})";
                 return true;
             }
             return false;
@@ -1008,20 +1007,20 @@ namespace BetterAI.Race
 
         public static bool MustPullOut(CarState car, CarState t, float gap)
         {
-            // short_ is how far the cars overlap laterally, plus 0.3 m.
-            float short_ = (car.Width + t.Width) * 0.5f + 0.3f - Mathf.Abs(t.D - car.D);
-            if (short_ <= 0) return false;
-            float rel = gap - 0.5f;
+            // overlap is how far the cars overlap laterally, plus 0.3 m.
+            float overlap = (car.Width + t.Width) * 0.5f + 0.3f - Mathf.Abs(t.D - car.D);
+            if (overlap <= 0) return false;
+            float room = gap - 0.5f;
             // Less than a metre of gap always forces a pull-out.
-            if (rel < 0.5f) return true;
-            float rel2 = car.Speed - t.Speed;
-            if (rel2 < 0.5f) return false;
+            if (room < 0.5f) return true;
+            float closing = car.Speed - t.Speed;
+            if (closing < 0.5f) return false;
             // Seconds needed to move aside at about 2 m/s through the overlap and half the pass
             // gap.
-            float closing = short_ / 2 + PassGap / 2;
-            // Two 2 m cars in line give short_ 2.3 and 1.55 s; closing at 2 m/s the bound is 4.65
-            // + 1.33 = 5.98 m, so a 6 m gap (rel 5.5) must pull out.
-            return rel < rel2 * closing * 1.5f + rel2 * rel2 / 3;
+            float moveTime = overlap / 2 + PassGap / 2;
+            // Two 2 m cars in line give overlap 2.3 and 1.55 s; closing at 2 m/s the bound is 4.65
+            // + 1.33 = 5.98 m, so a 6 m gap (room 5.5) must pull out.
+            return room < closing * moveTime * 1.5f + closing * closing / 3;
         }
 
         /// <summary>Which way to pull out from behind the car ahead, or 0 when neither
@@ -1032,7 +1031,7 @@ namespace BetterAI.Race
             float insideD = InsideOf(car, t, inside, attackInsideD);
             // Usable edges are taken one second of travel ahead.
             float ahead = track.WrapS(car.S + Mathf.Max(car.Speed, 5f));
-            SpaceRules.UsableEdges(car, ahead, 3f, out float l1, out float r1);
+            SpaceRules.UsableEdges(car, ahead, 3f, out float lo, out float hi);
             for (int pass = 0; pass < 2; pass++)
             {
                 // The inside is tried first unless it is shut, then the outside.
@@ -1040,7 +1039,7 @@ namespace BetterAI.Race
                 float d = side == inside ? insideD : t.D - inside * (((car.Width + t.Width) * 0.5f) + OutsideGap);
                 // The aim is kept within the usable edges before the room check, so a clamped aim
                 // may fail it.
-                d = Mathf.Clamp(d, l1, r1);
+                d = Mathf.Clamp(d, lo, hi);
                 // Accepts a side only with at least the side-by-side half width plus PassGap less
                 // 0.3 m beside the target, and a clear lane.
                 if (side * (d - t.D) >= (car.Width + t.Width) * 0.5f + PassGap - 0.3f

@@ -149,10 +149,10 @@ internal sealed class SurfaceScan
             float s = r * RowSpacing;
             Vector2 p0 = track.PositionAt(s, 0f);
             // One metre across the track at this row, for the lateral cells and the barrier rays.
-            Vector2 ar1 = track.PositionAt(s, 1f);
+            Vector2 sidePoint = track.PositionAt(s, 1f);
             // The point one metre sideways minus the centre point, so scaling it by a cell offset
             // d in metres places that cell.
-            Vector2 tangent = ar1 - p0;
+            Vector2 across = sidePoint - p0;
 
             // Until a surface has been found the ray comes from the sky; after that every row casts
             // from just above the last height found.
@@ -193,7 +193,7 @@ internal sealed class SurfaceScan
                 float d = (column - centre) * Step;
                 // The centre cell has d = 0, so it never exceeds the limit and is always sampled.
                 if (Mathf.Sign(d) == turnSign && Mathf.Abs(d) > straightLimit) { Kinds[r * Lateral + column] = SurfaceKind.None; continue; }
-                var from = new Vector3(p0.x + tangent.x * d, lastSurfaceHeight + 3f, p0.y + tangent.y * d);
+                var from = new Vector3(p0.x + across.x * d, lastSurfaceHeight + 3f, p0.y + across.y * d);
                 // Each cell is cast from 3 m above the carried height down 8 m, covering 3 m up to
                 // 5 m down.
                 SurfaceKind kind = Physics.Raycast(from, Vector3.down, out var cellHit, 8f, drivable, QueryTriggerInteraction.Ignore)
@@ -220,12 +220,12 @@ internal sealed class SurfaceScan
             }
 
             // Distance to the nearest barrier along the row's lateral axis, each side.
-            Vector3 rayExit = new Vector3(p0.x, lastSurfaceHeight + 0.6f, p0.y);
-            Vector3 rayDir = new Vector3(tangent.x, 0f, tangent.y);
+            Vector3 rayOrigin = new Vector3(p0.x, lastSurfaceHeight + 0.6f, p0.y);
+            Vector3 rayDir = new Vector3(across.x, 0f, across.y);
             // With no barrier layers the mask is 0, so both sides are infinite and no ray is cast.
-            WallLeft[r] = barrier != 0 && Physics.Raycast(rayExit, rayDir, out var wl, HalfWidth, barrier, QueryTriggerInteraction.Ignore)
+            WallLeft[r] = barrier != 0 && Physics.Raycast(rayOrigin, rayDir, out var wl, HalfWidth, barrier, QueryTriggerInteraction.Ignore)
                 ? wl.distance : float.PositiveInfinity;
-            WallRight[r] = barrier != 0 && Physics.Raycast(rayExit, -rayDir, out var wr, HalfWidth, barrier, QueryTriggerInteraction.Ignore)
+            WallRight[r] = barrier != 0 && Physics.Raycast(rayOrigin, -rayDir, out var wr, HalfWidth, barrier, QueryTriggerInteraction.Ignore)
                 ? wr.distance : float.PositiveInfinity;
         }
 
@@ -238,9 +238,9 @@ internal sealed class SurfaceScan
             int hint = -1;
             foreach (var (col, bounds) in zones)
             {
-                // dMin holds the first corner's s. The other corners are measured from it with
+                // firstS holds the first corner's s. The other corners are measured from it with
                 // DeltaS, so sMin and sMax are offsets relative to that corner.
-                float dMin = float.NaN;
+                float firstS = float.NaN;
                 float sMin = float.MaxValue, sMax = float.MinValue, nearest = float.MaxValue, sum = 0f;
                 for (int corner = 0; corner < 4; corner++)
                 {
@@ -250,8 +250,8 @@ internal sealed class SurfaceScan
                         bounds.center.x + ((corner & 1) == 0 ? -bounds.extents.x : bounds.extents.x),
                         bounds.center.z + ((corner & 2) == 0 ? -bounds.extents.z : bounds.extents.z));
                     var (s, d) = track.Project(p, ref hint);
-                    if (float.IsNaN(dMin)) dMin = s;
-                    float ds = track.DeltaS(dMin, s);
+                    if (float.IsNaN(firstS)) firstS = s;
+                    float ds = track.DeltaS(firstS, s);
                     sMin = Mathf.Min(sMin, ds);
                     sMax = Mathf.Max(sMax, ds);
                     nearest = Mathf.Min(nearest, Mathf.Abs(d));
@@ -267,7 +267,7 @@ internal sealed class SurfaceScan
                 // a flag and a minimum.
                 for (float at = sMin - RowSpacing; at <= sMax + RowSpacing; at++)
                 {
-                    int row = Row(track, dMin + at);
+                    int row = Row(track, firstS + at);
                     // Clearances on that side can only shrink, to the box's nearest corner offset.
                     if (left) { PenaltyLeft[row] = true; KerbLeft[row] = Mathf.Min(KerbLeft[row], nearest); RoadLeft[row] = Mathf.Min(RoadLeft[row], nearest); }
                     else { PenaltyRight[row] = true; KerbRight[row] = Mathf.Min(KerbRight[row], nearest); RoadRight[row] = Mathf.Min(RoadRight[row], nearest); }
@@ -394,7 +394,7 @@ internal sealed class SurfaceScan
         int centre = Lateral / 2;
         // Both start at centre, so a side with no road reaches 0 m. For example, 8 road, 4 kerb, 1
         // grass, 1 road and 3 grass cells give road 8 * 0.25 = 2 m and kerb 14 * 0.25 = 3.5 m.
-        int road = centre, kerb = centre, samePass = 0;
+        int road = centre, kerb = centre, offCells = 0;
         bool seenKerb = false;
         for (int i = 1; i <= centre; i++)
         {
@@ -402,9 +402,9 @@ internal sealed class SurfaceScan
             if (kind == SurfaceKind.Penalty) break;
             // Road extends the tarmac run only before the first kerb cell; road beyond a kerb
             // extends only the kerb clearance.
-            if (kind == SurfaceKind.Road && !seenKerb) { road = centre + side * i; kerb = road; samePass = 0; }
-            else if (kind == SurfaceKind.Road || kind == SurfaceKind.Kerb) { seenKerb |= kind == SurfaceKind.Kerb; kerb = centre + side * i; samePass = 0; }
-            else if (++samePass >= OffRun) break;
+            if (kind == SurfaceKind.Road && !seenKerb) { road = centre + side * i; kerb = road; offCells = 0; }
+            else if (kind == SurfaceKind.Road || kind == SurfaceKind.Kerb) { seenKerb |= kind == SurfaceKind.Kerb; kerb = centre + side * i; offCells = 0; }
+            else if (++offCells >= OffRun) break;
         }
         return (Mathf.Abs(road - centre) * Step, Mathf.Abs(kerb - centre) * Step);
     }
