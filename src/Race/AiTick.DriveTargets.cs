@@ -41,7 +41,7 @@ partial class AiTick
         if (car.AimD != null)
         {
             // An aim of our own is kept within the usable edges of the road.
-            SpaceRules.UsableEdges(car, aim, 3.0f, out var minD, out var maxD);
+            SpaceRules.UsableEdges(car, aim, SpaceRules.AimLookahead, out var minD, out var maxD);
             // Both the wanted offset and the stored aim are clamped, so a held aim cannot drift
             // off the road over later ticks.
             wantD = Mathf.Clamp(wantD, minD, maxD);

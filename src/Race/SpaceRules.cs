@@ -193,10 +193,10 @@ internal static class SpaceRules {
     public static float? TighterLineCap(CarState car, float ts, float gameD, float d) {
         if (car.AlongsideCars.Count == 0) return null;
         TrackModel track = car.Track;
-        float curvature = track.Curvature[track.Index(Mathf.RoundToInt(track.WrapS(ts) / 1f))];
+        float curvature = track.Curvature[track.Index(Mathf.RoundToInt(track.WrapS(ts) / TrackModel.Spacing))];
         float inward = (d - gameD) * Mathf.Sign(curvature);
         // Skipped on bends wider than 120 m radius and for moves of under 0.3 m.
-        if (Mathf.Abs(curvature) < 1f / 120f || inward < 0.3f) return null;
+        if (Mathf.Abs(curvature) < 1f / TrackModel.CornerRadius || inward < 0.3f) return null;
         // For a curvature of 1/40 with 4 m inward, the radius is 36 m, never below 3 m.
         float radius = Mathf.Max(1f / Mathf.Abs(curvature) - inward, 3f);
         // A corner's own learned grip overrides the profile median, which overrides DefaultGrip.

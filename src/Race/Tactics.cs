@@ -215,22 +215,22 @@ namespace BetterAI.Race
             if (!OutOfLane(car, target)) return null;
             int dir = ci.Direction;
             float at = corner.MinAt;
-            // The usable inside and outside edges, each 1.5 m in from its kerb, so width is
+            // The usable inside and outside edges, each KerbMargin in from its kerb, so width is
             // the usable track width at the apex.
-            float insideEdge = dir > 0 ? track.LeftKerbAt(at) - 1.5f : -track.RightKerbAt(at) + 1.5f,
-                outsideEdge = dir > 0 ? -track.RightKerbAt(at) + 1.5f : track.LeftKerbAt(at) - 1.5f,
+            float insideEdge = dir > 0 ? track.LeftKerbAt(at) - SpaceRules.KerbMargin : -track.RightKerbAt(at) + SpaceRules.KerbMargin,
+                outsideEdge = dir > 0 ? -track.RightKerbAt(at) + SpaceRules.KerbMargin : track.LeftKerbAt(at) - SpaceRules.KerbMargin,
                 width = Mathf.Abs(insideEdge - outsideEdge);
             // Under 2 m of usable width there is no room to dive.
             if (width < 2) return null;
             // The offset where the attacker would sit beside the target on the inside, with 0.7 m
             // clearance between them.
-            float inside = target.D + dir * ((car.Width + target.Width) * 0.5f + 0.7f);
+            float inside = target.D + dir * ((car.Width + target.Width) * 0.5f + SpaceRules.SideMargin);
             // f is how far that spot lies from the inside edge as a share of the width, kept
             // within 0.5..1; with a 10 m width and the spot 2 m in, 0.2 becomes 0.5.
             float f = Mathf.Clamp(Mathf.Abs(insideEdge - inside) / width, 0.5f, 1f);
             // The apex speed is the profile's minimum speed times the square root of f; f = 0.5
             // gives about 0.71 of the minimum speed and f = 1 gives all of it.
-            float apex = corner.MinSpeed * Mathf.Lerp(1, Mathf.Sqrt(f), 1);
+            float apex = corner.MinSpeed * Mathf.Lerp(1, Mathf.Sqrt(f), DiveStrength);
             float decel = Mathf.Max(6f, DiveDecelShare * corner.PeakDeceleration);
             DiveTicks++;
             // The highest speed from which the apex speed can still be reached within d: with apex
@@ -267,13 +267,13 @@ namespace BetterAI.Race
                 float s = brakeAt + r;
                 // Relaxes the limit further along the run by 2.5 m per second of travel at the
                 // estimated speed; at 20 m/s, 40 m on gives 5 m.
-                float drift = 2.5f * r / speed;
+                float drift = SpaceRules.ZoneConeRate * r / speed;
                 // Each penalty found on the inside pulls the limit to 1 m inside the usable edge
                 // plus the drift, keeping the tightest value met.
                 if (dir > 0 && scan.PenaltyNearLeft(track, s))
-                    limit = Mathf.Min(limit, track.LeftKerbAt(s) - 1.5f - 1f + drift);
+                    limit = Mathf.Min(limit, track.LeftKerbAt(s) - SpaceRules.KerbMargin - SpaceRules.PenaltyMargin + drift);
                 else if (dir < 0 && scan.PenaltyNearRight(track, s))
-                    limit = Mathf.Max(limit, -track.RightKerbAt(s) + 1.5f + 1f - drift);
+                    limit = Mathf.Max(limit, -track.RightKerbAt(s) + SpaceRules.KerbMargin + SpaceRules.PenaltyMargin - drift);
             }
             PylonLimits[(track, ci)] = limit;
             return limit;
@@ -432,15 +432,15 @@ namespace BetterAI.Race
             // The covering line is InsideOffset inside the usable inside edge, measured at the
             // car's centre, positive to the left when the corner turns that way.
             float insideLine = dir > 0
-                ? track.LeftKerbAt(brakeAt) - 1.5f - InsideOffset + car.Width * 0.5f
-                : -track.RightKerbAt(brakeAt) + 1.5f + InsideOffset - car.Width * 0.5f;
+                ? track.LeftKerbAt(brakeAt) - SpaceRules.KerbMargin - InsideOffset + car.Width * 0.5f
+                : -track.RightKerbAt(brakeAt) + SpaceRules.KerbMargin + InsideOffset - car.Width * 0.5f;
             float pylon = PylonLimit(track, ci, brakeAt);
             // A pylon limit may pull both the covering line and the inside edge further out from
             // the kerb.
             insideLine = dir > 0 ? Mathf.Min(insideLine, pylon) : Mathf.Max(insideLine, pylon);
             float insideEdge = dir > 0
-                ? Mathf.Min(track.LeftKerbAt(brakeAt) - 1.5f, pylon)
-                : Mathf.Max(-track.RightKerbAt(brakeAt) + 1.5f, pylon);
+                ? Mathf.Min(track.LeftKerbAt(brakeAt) - SpaceRules.KerbMargin, pylon)
+                : Mathf.Max(-track.RightKerbAt(brakeAt) + SpaceRules.KerbMargin, pylon);
             var (aggression, defence) = Traits(car);
 
             // covering: someone close behind and at least as fast
@@ -476,8 +476,8 @@ namespace BetterAI.Race
                 // follower at 0.5 the aim is D -2.6.
                 int side = Mathf.Abs(behind.D - car.D) > 0.2f ? (behind.D > car.D ? -1 : 1) : dir;
                 float d = car.D + side * (car.Width + BreakTowShift);
-                float left = track.LeftKerbAt(car.S) - 1.5f;
-                float right = -track.RightKerbAt(car.S) + 1.5f;
+                float left = track.LeftKerbAt(car.S) - SpaceRules.KerbMargin;
+                float right = -track.RightKerbAt(car.S) + SpaceRules.KerbMargin;
                 // If the aim leaves the usable track (kerbs less 1.5 m) the other side is tried;
                 // if neither fits no move is made and the check runs again next tick.
                 if (d > left || d < right)
@@ -777,7 +777,7 @@ namespace BetterAI.Race
                 car.PassSide = -a.Side;
                 // A car at least 30% under pace lets the passer use the grass margin; otherwise it
                 // keeps 1.5 m from the kerb.
-                car.PassMargin = DeficitShare(other) >= PassDeficitGrass ? PassMarginGrass : 1.5f;
+                car.PassMargin = DeficitShare(other) >= PassDeficitGrass ? PassMarginGrass : SpaceRules.KerbMargin;
                 car.IntentD = other.D + car.PassSide * ((car.Width + other.Width) * 0.5f + PassGap);
                 Passes++;
                 Log?.Invoke($"{Short(car)} drives on past slow {Short(other)} beside it ({other.Speed:0.0} m/s, {DeficitShare(other):P0} under pace)");
@@ -826,7 +826,7 @@ namespace BetterAI.Race
                 return false;
             }
 
-            float margin = underPace >= PassDeficitGrass * pace ? PassMarginGrass : 1.5f;
+            float margin = underPace >= PassDeficitGrass * pace ? PassMarginGrass : SpaceRules.KerbMargin;
             // The point where the lane is checked: the gap, past the slow car, then 1.5 s beyond
             // at the car's speed.
             float at = car.S + car.GapAhead + ahead.Length + Mathf.Max(car.Speed, 5f) * PassLookahead;
@@ -850,7 +850,7 @@ namespace BetterAI.Race
                 car.PassSide = side;
                 car.MovesThisStraight = 2;
                 Passes++;
-                Log?.Invoke($"{Short(car)} passes slow {Short(ahead)} on the {(side == inside ? "inside" : "outside")} ({ahead.Speed:0.0} m/s, {underPace:0.0} under pace, closing {closing:0.0} (could {could:0.0}), gap {car.GapAhead:0.0} m, skill {car.Skill:0.00}{(margin < 1.5f ? ", grass allowed" : "")})");
+                Log?.Invoke($"{Short(car)} passes slow {Short(ahead)} on the {(side == inside ? "inside" : "outside")} ({ahead.Speed:0.0} m/s, {underPace:0.0} under pace, closing {closing:0.0} (could {could:0.0}), gap {car.GapAhead:0.0} m, skill {car.Skill:0.00}{(margin < SpaceRules.KerbMargin ? ", grass allowed" : "")})");
                 return true;
             }
             // Counted on every tick both sides stay blocked, so one blocked pass can add many.
@@ -1031,7 +1031,7 @@ namespace BetterAI.Race
             float insideD = InsideOf(car, t, inside, attackInsideD);
             // Usable edges are taken one second of travel ahead.
             float ahead = track.WrapS(car.S + Mathf.Max(car.Speed, 5f));
-            SpaceRules.UsableEdges(car, ahead, 3f, out float lo, out float hi);
+            SpaceRules.UsableEdges(car, ahead, SpaceRules.AimLookahead, out float lo, out float hi);
             for (int pass = 0; pass < 2; pass++)
             {
                 // The inside is tried first unless it is shut, then the outside.
@@ -1345,7 +1345,7 @@ namespace BetterAI.Race
         private static float InsideAim(CarState car, CarState t, int dir, float need, float ahead = 0.5f)
         {
             float aim = t.D + dir * need;
-            SpaceRules.UsableEdges(car, car.Track.WrapS(car.S + Mathf.Max(car.Speed, 5f) * ahead), 3f, out float lo, out float hi);
+            SpaceRules.UsableEdges(car, car.Track.WrapS(car.S + Mathf.Max(car.Speed, 5f) * ahead), SpaceRules.AimLookahead, out float lo, out float hi);
             // Moves toward the inside only as far as the usable edge half a second ahead allows.
             return dir > 0 ? Mathf.Min(aim, hi) : Mathf.Max(aim, lo);
         }
