@@ -34,9 +34,7 @@ partial class AiTick
             {
                 // Cars in any other mode keep the game's controls untouched.
                 if (ai.allAiModes[i] != RacerAiMode.NORMAL) continue;
-                var id = ai.allIds[i];
-                var key = id.ToString();
-                if (!Cars.TryGetValue(key, out var car)) continue;
+                if (!Cars.TryGetValue(ai.allIds[i].ToString(), out var car)) continue;
                 // A finished car with a LaneOverride, or with cool-down disabled, takes the normal
                 // path below instead.
                 if (car.Finished && CoolDown.Enabled && car.LaneOverride == null)

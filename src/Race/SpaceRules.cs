@@ -275,10 +275,9 @@ internal static class SpaceRules {
         TrackModel track = car.Track;
         SurfaceScan scan = track.Scan;
         float margin = EdgeMargin(car);
-        float penalty = PenaltyMargin;
         float speed = Mathf.Max(car.Speed, 5f);
-        // Reduces to speed * seconds less the distance from the car to ts, and is never negative.
-        float reach = Mathf.Max(0f, car.S + speed * seconds - (car.S + track.DeltaS(car.S, ts)));
+        // Speed * seconds less the distance from the car to ts, and never negative.
+        float reach = Mathf.Max(0f, speed * seconds - track.DeltaS(car.S, ts));
         lo = float.NegativeInfinity;
         hi = float.PositiveInfinity;
         for (float ahead = 0f; ; ahead += 2f) {
@@ -288,9 +287,9 @@ internal static class SpaceRules {
             // Early in the race the whole zone ahead counts; later it widens with distance.
             float cone = car.Travelled < 600f ? 0f : ZoneConeRate * Mathf.Min(ahead, reach) / speed;
             if (ahead == 0f || penaltyRight)
-                lo = Mathf.Max(lo, -track.RightKerbAt(s) + margin + (penaltyRight ? penalty : 0f) - cone);
+                lo = Mathf.Max(lo, -track.RightKerbAt(s) + margin + (penaltyRight ? PenaltyMargin : 0f) - cone);
             if (ahead == 0f || penaltyLeft)
-                hi = Mathf.Min(hi, track.LeftKerbAt(s) - margin - (penaltyLeft ? penalty : 0f) + cone);
+                hi = Mathf.Min(hi, track.LeftKerbAt(s) - margin - (penaltyLeft ? PenaltyMargin : 0f) + cone);
             if (ahead >= reach) break;
         }
         // If the limits cross, both are set to their midpoint, so lo ≤ hi always holds on return.

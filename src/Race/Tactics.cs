@@ -1276,7 +1276,7 @@ namespace BetterAI.Race
                 // Moves the aim toward offset 0 and drops it once within 0.2 m, handing control
                 // back.
                 float next = Mathf.MoveTowards(aim, 0f, RejoinRate(car, aim) * dt);
-                car.AimD = Mathf.Abs(next) < 0.2f ? (float?)null : next;
+                car.AimD = Mathf.Abs(next) < 0.2f ? null : next;
             }
         }
 

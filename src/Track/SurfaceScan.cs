@@ -365,11 +365,10 @@ internal sealed class SurfaceScan
 
             if (cached != null)
             {
-                var cachedKind = cached.Value;
                 // meshNames has an entry for every collider cached as non-null, so this lookup
                 // finds one.
                 CountHit(meshNames[col.Pointer]);
-                return cachedKind;
+                return cached.Value;
             }
 
             // Looked up per hit point and never cached, because the terrain material varies across

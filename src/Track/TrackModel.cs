@@ -28,9 +28,9 @@ namespace BetterAI.Track
         public const float CornerRadius = 120f;
 
         /// <summary>
-        /// Rounded to 8 samples, so headings are compared across a 16 m baseline at 1 m spacing.
+        /// 8 samples, so headings are compared across a 16 m baseline at 1 m spacing.
         /// </summary>
-        private const float CurvatureWindow = 8f;   // samples either side when finding corners
+        private const int CurvatureWindow = 8;   // samples either side when finding corners
 
         public readonly string Name;
         public readonly bool Closed;
@@ -179,17 +179,16 @@ namespace BetterAI.Track
                 Forward[i] = (Points[Index(i + 1)] - Points[Index(i - 1)]).normalized;
 
             Curvature = new float[n];
-            int half = Mathf.RoundToInt(CurvatureWindow);
             for (int i = 0; i < n; i++)
             {
-                float ha = Mathf.Atan2(Forward[Index(i - half)].y, Forward[Index(i - half)].x);
-                float hb = Mathf.Atan2(Forward[Index(i + half)].y, Forward[Index(i + half)].x);
+                float ha = Mathf.Atan2(Forward[Index(i - CurvatureWindow)].y, Forward[Index(i - CurvatureWindow)].x);
+                float hb = Mathf.Atan2(Forward[Index(i + CurvatureWindow)].y, Forward[Index(i + CurvatureWindow)].x);
                 // DeltaAngle gives the signed heading change in (-180, 180], so crossing ±180°
                 // doesn't read as a full turn; positive means the heading rotates
                 // counter-clockwise. For example, 16° over 16 m is 0.279 rad / 16 ≈ 0.0175 per
                 // metre, a radius of about 57 m, above the corner threshold.
                 Curvature[i] = Mathf.DeltaAngle(ha * Mathf.Rad2Deg, hb * Mathf.Rad2Deg)
-                             * Mathf.Deg2Rad / (2 * half * Spacing);
+                             * Mathf.Deg2Rad / (2 * CurvatureWindow * Spacing);
             }
 
             FindCorners();
