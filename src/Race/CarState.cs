@@ -18,7 +18,7 @@ namespace BetterAI.Race
         public string Id;
         public int AiIndex;
         public float Skill = 0.75f;
-        /// <summary>Player-relative stat ratio (1.0 = as capable as the human). Default unset.</summary>
+        /// <summary>The car's speed over the profile's on clear straights, learned by Tactics.SamplePace; NaN until the first sample.</summary>
         public float PaceRatio = float.NaN;
         public float Length = 4.5f, Width = 1.9f;
         public TrackModel Track;
@@ -42,7 +42,7 @@ namespace BetterAI.Race
         public Intent Intent;
         public float? IntentD;
         /// <summary>
-        /// Lateral offset for this corner's line when it isn't the apex: the transition and exit points.
+        /// The lateral offset the car is steered to, eased toward IntentD; null leaves the game's line.
         /// </summary>
         public float? AimD;
         public int MovesThisStraight;
@@ -86,7 +86,7 @@ namespace BetterAI.Race
         public float NextCoolDownLog;
         /// <summary>Distance ahead of a finisher to continue steering along the racing line.</summary>
         public float SteerLead;
-        /// <summary>Speed ceiling for a finisher (null = don't cap).</summary>
+        /// <summary>Speed ceiling from the space rules this tick (null = don't cap).</summary>
         public float? RuleSpeedCap;
 
         public CornerPhase Phase;
@@ -111,7 +111,7 @@ namespace BetterAI.Race
         public float DRate;
         /// <summary>Distance covered since the run began.</summary>
         public float Travelled;
-        /// <summary>False until the car has rolled: a car that hasn't rolled is still on the grid.</summary>
+        /// <summary>False until AiTick.Measure has looked at the car's colliders.</summary>
         public bool Measured;
         /// <summary>The car's track spline has been cleared.</summary>
         public bool Ghosted;
