@@ -7,12 +7,7 @@
  * stops all per-tick work for the session.
  */
 using System;
-using BetterAI.Track;
-using BepInEx.Logging;
 using CircuitSuperstars;
-using FireParticipation;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using System.Linq;
 using UnityEngine;
 
 namespace BetterAI.Race;

@@ -7,15 +7,7 @@
  */
 using BetterAI.Track;
 using CircuitSuperstars;
-using Object = UnityEngine.Object;
-using BepInEx.Logging;
-using FireParticipation;
-using HarmonyLib;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using System;
-using System.Linq;
 
 namespace BetterAI.Race;
 

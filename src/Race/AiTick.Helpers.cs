@@ -7,14 +7,9 @@
  */
 using System;
 using BetterAI.Track;
-using BepInEx.Logging;
 using CircuitSuperstars;
-using FireParticipation;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using System.Linq;
-using Object = UnityEngine.Object;
 
 namespace BetterAI.Race;
 

@@ -10,12 +10,9 @@
 using System;
 using System.Collections.Generic;
 using BetterAI.Track;
-using FireParticipation;
 using HarmonyLib;
-using Il2CppInterop.Runtime;
 using UnityEngine;
 using CircuitSuperstars;
-using Object = UnityEngine.Object;
 
 namespace BetterAI.Race;
 

@@ -2,12 +2,6 @@
  * Declares byte-sized enums for racing intent and corner phase, and the Alongside struct
  * describing a rival running beside the car.
  */
-using System;
-using FireMatCat;
-using FireParticipation;
-using UnityEngine;
-using Object = UnityEngine.Object;
-
 namespace BetterAI.Race;
 
 /// <summary>

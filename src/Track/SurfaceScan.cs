@@ -10,12 +10,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using CircuitSuperstars;
 using FireMatCat;
-using Il2CppInterop.Runtime;
 using UnityEngine;
 
 namespace BetterAI.Track;

@@ -7,7 +7,6 @@
  * model converts between world positions and (s, d); Index, WrapS and DeltaS wrap on loops and
  * clamp on open tracks, and Scan, once assigned, replaces the design widths and surface checks.
  */
-using System;
 using System.Collections.Generic;
 using CircuitSuperstars;
 using UnityEngine;
