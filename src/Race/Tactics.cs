@@ -195,15 +195,15 @@ namespace BetterAI.Race
             // a cap.
             if (!Enabled || car.Finished || car.Intent != Intent.AttackInside
                 || car.Phase is not (CornerPhase.Braking or CornerPhase.Entry)
-                || car.Corner is not { } ci) return null;
+                || car.Corner is not { } corner) return null;
             TrackModel track = car.Track;
             // Needs a profiled, non-flat corner with a positive peak deceleration, since the cap
             // is built from that deceleration.
-            if (track.Profile == null || !track.Profile.TryGet(ci, out var corner)
-                || IsFlat(track, ci) || corner.PeakDeceleration <= 0) return null;
+            if (track.Profile == null || !track.Profile.TryGet(corner, out var profile)
+                || IsFlat(track, corner) || profile.PeakDeceleration <= 0) return null;
             // Distance still to the minimum-speed point; once it is reached or passed there is
             // nothing left to brake for and no cap.
-            float d = track.DeltaS(car.S, corner.MinAt);
+            float d = track.DeltaS(car.S, profile.MinAt);
             if (d <= 0) return null;
             CarState target = car.PassTarget;
             if (target == null || target.Track != track || target.Finished) return null;
@@ -213,8 +213,8 @@ namespace BetterAI.Race
             if (along < -car.Length * 0.5f || along > car.Length * 1.5f + (car.Length + target.Length) * 0.5f)
                 return null;
             if (!OutOfLane(car, target)) return null;
-            int dir = ci.Direction;
-            float at = corner.MinAt;
+            int dir = corner.Direction;
+            float at = profile.MinAt;
             // The usable inside and outside edges, each KerbMargin in from its kerb, so width is
             // the usable track width at the apex.
             float insideEdge = dir > 0 ? track.LeftKerbAt(at) - SpaceRules.KerbMargin : -track.RightKerbAt(at) + SpaceRules.KerbMargin,
@@ -230,8 +230,8 @@ namespace BetterAI.Race
             float f = Mathf.Clamp(Mathf.Abs(insideEdge - inside) / width, 0.5f, 1f);
             // The apex speed is the profile's minimum speed times the square root of f; f = 0.5
             // gives about 0.71 of the minimum speed and f = 1 gives all of it.
-            float apex = corner.MinSpeed * Mathf.Lerp(1, Mathf.Sqrt(f), DiveStrength);
-            float decel = Mathf.Max(6f, DiveDecelShare * corner.PeakDeceleration);
+            float apex = profile.MinSpeed * Mathf.Lerp(1, Mathf.Sqrt(f), DiveStrength);
+            float decel = Mathf.Max(6f, DiveDecelShare * profile.PeakDeceleration);
             DiveTicks++;
             // The highest speed from which the apex speed can still be reached within d: with apex
             // 20 m/s, decel 9 m/s² and d 50 m that is sqrt(400 + 900) ≈ 36 m/s.
