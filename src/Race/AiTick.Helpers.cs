@@ -56,7 +56,7 @@ partial class AiTick
         // model.
         if (Tracks.TryGetValue(spline.Pointer, out var t)) return t;
         string name = "unnamed path";
-        var paths = CircuitSuperstars.AITrackDataManager.Instance?.Paths;
+        var paths = AITrackDataManager.Instance?.Paths;
         if (paths != null)
             foreach (var p in paths)
                 if (p != null && p.Pointer != IntPtr.Zero && p.Spline != null && p.Spline.Pointer == spline.Pointer) { name = p.name; break; }

@@ -476,7 +476,7 @@ internal sealed class SurfaceScan
     {
         if (string.IsNullOrEmpty(s)) return false;
         foreach (string w in words)
-            if (s.Contains(w, System.StringComparison.OrdinalIgnoreCase)) return true;
+            if (s.Contains(w, StringComparison.OrdinalIgnoreCase)) return true;
         return false;
     }
 
